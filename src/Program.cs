@@ -1,0 +1,12 @@
+using ClientService.Models;
+
+namespace ClientService
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            ServiceBase.Startup.Initialize(args);
+        }
+    }
+}
