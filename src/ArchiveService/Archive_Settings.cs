@@ -1,4 +1,3 @@
-using ClientService.Definitions;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Net.Http;

@@ -50,7 +50,7 @@ namespace ClientService.ServiceBase
                     logging.AddDebug();
                     logging.AddEventSourceLogger();
                 })
-                .UseKestrel()
+                .UseKestrel(options => options.AllowSynchronousIO = true)
                 .UseStartup<Startup>()
                 .UseUrls(StaticGlobal.Bag.ArchiveConfig.ClientWebServicePath)
                 .Build();
@@ -95,7 +95,7 @@ namespace ClientService.ServiceBase
         private void ConfigureLogging(ILoggerFactory loggerFactory, IHostingEnvironment env)
         {
             loggerFactory.AddNLog();
-            env.ConfigureNLog("nlog.config");
+            loggerFactory.ConfigureNLog("nlog.config");
             Archive_History_Service.ArchiveActionLogs = loggerFactory.CreateLogger("Archive Action Logs");
             Logger.RuntimeLogs = loggerFactory.CreateLogger("Runtime Logs");
         }
