@@ -98,6 +98,19 @@ namespace ClientService.Tests
         }
 
         [Fact]
+        public async Task RunWithARefusedKeyFailsAndSetsHasErrors()
+        {
+            JObject config = await _service.PostSettings("hank", Path.GetTempPath(), "refused-key");
+            Assert.False((bool)config["ArchiveConfig"]["Settings"].Single(x => (string)x["Username"] == "hank")["CanAuthenticateToServer"]);
+            StaticGlobal.Bag.ArchiveConfig.Settings.Single(x => x.Username == "hank").JobDefinitions.Add(new Archive_JobDefinition { Id = 13, Enabled = true, RunNow = true, GetCallAudioRecordings = true });
+
+            JToken ended = await WaitForRunEnd("hank", 13);
+
+            Assert.Equal((int)Code.jobRunFailed, (int)ended["C"]);
+            Assert.True(Archive_Settings_Service.GetJobDefinition("hank", 13).HasErrors);
+        }
+
+        [Fact]
         public void DueRules()
         {
             List<bool> all(int count) => Enumerable.Repeat(true, count).ToList();
