@@ -121,9 +121,9 @@ namespace ClientService.Tests
             Assert.False(Archive_TimedWorker.IsDue(repeat, null, monday.AddMinutes(-11)));
             Assert.False(Archive_TimedWorker.IsDue(repeat, new Archive_Job { StartTime = monday.AddMinutes(-5) }, monday));
             Assert.True(Archive_TimedWorker.IsDue(repeat, new Archive_Job { StartTime = monday.AddMinutes(-35) }, monday));
-            foreach (List<bool> flags in new[] { repeat.Months, repeat.Weeks, repeat.Days, repeat.Hours })
+            // December, the second week, Monday, 10 o'clock: each flag alone stops it
+            foreach ((List<bool> flags, int index) in new[] { (repeat.Months, 11), (repeat.Weeks, 1), (repeat.Days, 1), (repeat.Hours, 10) })
             {
-                int index = flags == repeat.Months ? 11 : flags == repeat.Weeks ? 1 : flags == repeat.Days ? 1 : 10;
                 flags[index] = false;
                 Assert.False(Archive_TimedWorker.IsDue(repeat, null, monday));
                 flags[index] = true;
