@@ -76,7 +76,7 @@ namespace ClientService.Tests
         }
 
         [Fact]
-        public async Task CancelStopsARunningJobAndDisablesItsDefinition()
+        public async Task CancelDisablesARunningJobAndRestartEnablesItAgain()
         {
             await _service.PostSettings("frank", Path.Combine(Path.GetTempPath(), "archive-" + Guid.NewGuid().ToString("N")));
             await _service.PostJobDefinition("frank", RunOnceDefinition(12, "2026-11-01T00:00:00Z", "2026-11-02T00:00:00Z", false, false, true));
@@ -95,6 +95,11 @@ namespace ClientService.Tests
             Archive_JobDefinition definition = Archive_Settings_Service.GetJobDefinition("frank", 12);
             Assert.False(definition.Enabled);
             Assert.True(definition.Completed);
+
+            Assert.Equal("1", await _service.Client.GetStringAsync("job/restart/frank/12"));
+            definition = Archive_Settings_Service.GetJobDefinition("frank", 12);
+            Assert.True(definition.Enabled);
+            Assert.False(definition.Completed);
         }
 
         [Fact]
