@@ -78,8 +78,8 @@ namespace ClientService.ArchiveService
         }
 
         /// <summary>
-        /// Returns the free space of the first ready drive, in GetDrives order, whose name is a
-        /// case-insensitive prefix of the path. This is not necessarily the longest match. Returns
+        /// Returns the free space of the ready drive with the longest name that is a
+        /// case-insensitive prefix of the path, so a volume mounted below root wins. Returns
         /// 0 when no drive matches or on error, so callers see "no space" rather than an exception.
         /// </summary>
         internal static long GetRemainingDiskSize(string path)
@@ -87,14 +87,18 @@ namespace ClientService.ArchiveService
             try
             {
                 DriveInfo[] allDrives = DriveInfo.GetDrives();
+                DriveInfo drive = null;
 
                 foreach (DriveInfo d in allDrives)
                 {
-                    if (path.ToLower().StartsWith(d.Name.ToLower()) && d.IsReady)
+                    if (path.ToLower().StartsWith(d.Name.ToLower()) && d.IsReady && (drive == null || d.Name.Length > drive.Name.Length))
                     {
-                        return d.AvailableFreeSpace;
+                        drive = d;
                     }
                 }
+
+                if (drive != null)
+                    return drive.AvailableFreeSpace;
             }
             catch (Exception e)
             {
@@ -438,9 +442,9 @@ namespace ClientService.ArchiveService
                 {
                     CancellationTokenSource httpClientTimeoutSource = new CancellationTokenSource();
                     httpClientTimeoutSource.CancelAfter(120000);
-                    // ResponseContentRead buffers the whole body before returning, so this
-                    // 120-second cancellation covers the entire transfer.
-                    httpResponseMessage = httpClient.GetAsync(urlPath, System.Net.Http.HttpCompletionOption.ResponseContentRead, httpClientTimeoutSource.Token).GetAwaiter().GetResult();
+                    // ResponseHeadersRead returns once the headers are in, so this 120-second
+                    // cancellation covers the request, and the body is read under the 60-minute limit below.
+                    httpResponseMessage = httpClient.GetAsync(urlPath, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, httpClientTimeoutSource.Token).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {
@@ -540,12 +544,14 @@ namespace ClientService.ArchiveService
                         catch (Exception ex)
                         {
                             Logger.LogError("DownloadFile() Error in response.GetResponseStream(): " + ex.Message);
+                            file.Close();
                             return null;
                         }
 
                         if (responseStream == null || !responseStream.CanRead)
                         {
                             Logger.LogError("DownloadFile() error: Could not get stream when calling response.GetResponseStream()");
+                            file.Close();
                             return null;
                         }
 

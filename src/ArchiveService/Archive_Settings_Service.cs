@@ -349,10 +349,17 @@ namespace ClientService.ArchiveService
         {
             bool _dowork()
             {
-                using (var fs = File.Create(GetPathToConfig(), 1, FileOptions.DeleteOnClose))
+                try
                 {
+                    using (var fs = File.Create(GetPathToConfig(), 1, FileOptions.DeleteOnClose))
+                    {
+                    }
+                    return true;
                 }
-                return true;
+                catch (Exception)
+                {
+                    return false;
+                }
             }
 
             //creating the file would truncate an existing config.json, so return true when it exists
@@ -405,7 +412,8 @@ namespace ClientService.ArchiveService
         /// <returns></returns>
         private static string _GetConfigJson(string username = null, bool lockFile = true)
         {
-            StaticGlobal.Bag.Status = new ApplicationStatus
+            //each request builds its own status, so concurrent requests don't share or clear it
+            ApplicationStatus status = new ApplicationStatus
             {
                 StatusCode = 200,
                 Message = "OK",
@@ -413,10 +421,10 @@ namespace ClientService.ArchiveService
                 CanSaveSettings = false
             };
 
-            StaticGlobal.Bag.Status.CanConnectToServer = Archive_Media_Service.CanConnectToServer();
+            status.CanConnectToServer = Archive_Media_Service.CanConnectToServer();
 
             //only perform when generating configjson for a specific user
-            if (StaticGlobal.Bag.Status.CanConnectToServer && !string.IsNullOrEmpty(username))
+            if (status.CanConnectToServer && !string.IsNullOrEmpty(username))
             {
                 //check whether saved APIKey(s) available are valid
                 foreach (Archive_Settings settings in StaticGlobal.Bag.ArchiveConfig.Settings)
@@ -438,7 +446,7 @@ namespace ClientService.ArchiveService
                 }
             }
 
-            StaticGlobal.Bag.Status.CanSaveSettings = CanSaveSettings(lockFile);
+            status.CanSaveSettings = CanSaveSettings(lockFile);
 
             if (StaticGlobal.Bag.ArchiveConfig.Settings != null)
             {
@@ -461,6 +469,7 @@ namespace ClientService.ArchiveService
             try
             {
                 ApplicationBag bag = JsonConvert.DeserializeObject<ApplicationBag>(JsonConvert.SerializeObject(StaticGlobal.Bag));
+                bag.Status = status;
 
                 if(username != null && username.Length > 0)
                     bag.ArchiveConfig.Settings.RemoveAll(x => x.Username != null && x.Username.Length > 0 && x.Username.ToLower() != username.ToLower());

@@ -28,6 +28,16 @@ namespace ClientService.Tests
             Assert.Equal(Environment.MachineName, (string)config["Info"]["ClientId"]);
             JToken defaults = config["ArchiveConfig"]["Settings"].Single(x => (string)x["Username"] == "");
             Assert.Equal(0, (int)defaults["JobDefinitions"][0]["Id"]);
+
+            // concurrent requests each get their own status
+            JToken[] configs = await Task.WhenAll(Enumerable.Range(0, 4).Select(x => _service.Get("archive/settings/alice")));
+            Assert.All(configs, x => Assert.Equal(200, (int)x["Status"]["StatusCode"]));
+        }
+
+        [Fact]
+        public void RemainingDiskSizeIsThatOfTheVolumeHoldingThePath()
+        {
+            Assert.Equal(new DriveInfo("/dev/shm").AvailableFreeSpace, Archive_Media_Service.GetRemainingDiskSize("/dev/shm/archive\\"));
         }
 
         [Fact]
