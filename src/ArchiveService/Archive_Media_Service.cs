@@ -512,17 +512,17 @@ namespace ClientService.ArchiveService
                 // set, without creating a file.
                 if (retVal.ContentLength == 0)
                 {
-                    string hasError = "We expected a file of 0 bytes.  We are throwing it away.\n" + fileName;
+                    string errorMessage = "We expected a file of 0 bytes.  We are throwing it away.\n" + fileName;
                     retVal.HasError = true;
-                    retVal.ErrorMessage = hasError;
-                    Logger.LogError(hasError);
+                    retVal.ErrorMessage = errorMessage;
+                    Logger.LogError(errorMessage);
                 }
                 else if (fileName.EndsWith(".zip") && retVal.ContentLength < 50)
                 {
-                    string hasError = string.Format("We expected a .zip file of {0} bytes.  This is too small to contain any files.  We are throwing it away.\n" + fileName, retVal.ContentLength.ToString());
+                    string errorMessage = string.Format("We expected a .zip file of {0} bytes.  This is too small to contain any files.  We are throwing it away.\n" + fileName, retVal.ContentLength.ToString());
                     retVal.HasError = true;
-                    retVal.ErrorMessage = hasError;
-                    Logger.LogError(hasError);
+                    retVal.ErrorMessage = errorMessage;
+                    Logger.LogError(errorMessage);
                 }
                 else if (retVal.ContentLength > 0)
                 {
@@ -568,10 +568,10 @@ namespace ClientService.ArchiveService
                             {
                                 if (DateTime.UtcNow > endTime)
                                 {
-                                    string hasError = "DownloadFile() error: File could not be downloaded in the time allowed (60 minutes).";
-                                    Logger.LogError(hasError);
+                                    string errorMessage = "DownloadFile() error: File could not be downloaded in the time allowed (60 minutes).";
+                                    Logger.LogError(errorMessage);
                                     retVal.HasError = true;
-                                    retVal.ErrorMessage = hasError;
+                                    retVal.ErrorMessage = errorMessage;
                                     break;
                                 }
 
@@ -590,20 +590,20 @@ namespace ClientService.ArchiveService
                                 }
                                 catch (Exception)
                                 {
-                                    string hasError = "DownloadFile() error: Error reading bytes from file Stream.";
-                                    Logger.LogError(hasError);
+                                    string errorMessage = "DownloadFile() error: Error reading bytes from file Stream.";
+                                    Logger.LogError(errorMessage);
                                     retVal.HasError = true;
-                                    retVal.ErrorMessage = hasError;
+                                    retVal.ErrorMessage = errorMessage;
                                     break;
                                 }
                             }
                         }
                         catch (Exception ex)
                         {
-                            string hasError = "DownloadFile() error: " + ex.Message;
-                            Logger.LogError(hasError);
+                            string errorMessage = "DownloadFile() error: " + ex.Message;
+                            Logger.LogError(errorMessage);
                             retVal.HasError = true;
-                            retVal.ErrorMessage = hasError;
+                            retVal.ErrorMessage = errorMessage;
                         }
                         finally
                         {
@@ -620,19 +620,19 @@ namespace ClientService.ArchiveService
                     // These checks return null but leave the written file on disk.
                     if (localBytesLength == 0)
                     {
-                        string hasError = string.Format("We expected a file of {0} bytes, but downloaded a file of 0 bytes.  We are throwing it away.\n" + fileName, retVal.ContentLength.ToString());
+                        string errorMessage = string.Format("We expected a file of {0} bytes, but downloaded a file of 0 bytes.  We are throwing it away.\n" + fileName, retVal.ContentLength.ToString());
                         retVal.HasError = true;
-                        retVal.ErrorMessage = hasError;
-                        Logger.LogError(hasError);
+                        retVal.ErrorMessage = errorMessage;
+                        Logger.LogError(errorMessage);
                         return null;
                     }
 
                     if (fileName.EndsWith(".zip") && localBytesLength < 50)
                     {
-                        string hasError = string.Format("We downloaded a .zip file of {0} bytes.  This is too small to contain any files.  We are throwing it away.\n" + fileName, retVal.ContentLength.ToString());
+                        string errorMessage = string.Format("We downloaded a .zip file of {0} bytes.  This is too small to contain any files.  We are throwing it away.\n" + fileName, retVal.ContentLength.ToString());
                         retVal.HasError = true;
-                        retVal.ErrorMessage = hasError;
-                        Logger.LogError(hasError);
+                        retVal.ErrorMessage = errorMessage;
+                        Logger.LogError(errorMessage);
                         return null;
                     }
 
@@ -640,10 +640,10 @@ namespace ClientService.ArchiveService
                     // says the file is kept.
                     if (retVal.ContentLength > 0 && localBytesLength < retVal.ContentLength)
                     {
-                        string hasError = string.Format("We received {0} bytes. But we expected {1} bytes when downloading the file.  We are keeping the file anyway.\n" + fileName, localBytesLength, retVal.ContentLength);
+                        string errorMessage = string.Format("We received {0} bytes. But we expected {1} bytes when downloading the file.  We are keeping the file anyway.\n" + fileName, localBytesLength, retVal.ContentLength);
                         retVal.HasError = true;
-                        retVal.ErrorMessage = hasError;
-                        Logger.LogError(hasError);
+                        retVal.ErrorMessage = errorMessage;
+                        Logger.LogError(errorMessage);
                         return null;
                     }
                 } // End if (contentLength > 0)
