@@ -582,7 +582,7 @@ namespace ClientService.ArchiveService
                                     // flushed immediately.
                                     lock (DownloadFile_FileSave_Lock)
                                     {
-                                        read = responseStream.Read(bufferBytes, 0, 16384);
+                                        read = responseStream.Read(bufferBytes, 0, bufferBytes.Length);
                                         length += read;
                                         file.Write(bufferBytes, 0, read);
                                         file.Flush();
@@ -766,7 +766,7 @@ namespace ClientService.ArchiveService
                         obj.recordingNumber = interactionMedia.Interaction.recordingNumber;
                         // Assumes the media file was saved in the same folder as this metadata
                         // file.
-                        obj.filePath = localCompleteFilePath.Replace(Path.GetFileName(localCompleteFilePath), string.Empty).ToString() + localMediaFileName;
+                        obj.filePath = localCompleteFilePath.Replace(Path.GetFileName(localCompleteFilePath), string.Empty) + localMediaFileName;
                         obj.contentLength = contentLength;
                         // Fields are included per media type: redirects for 1, 5 and 7; parties
                         // and direction also for 4; duration also for 3; text only for messages
